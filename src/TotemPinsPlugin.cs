@@ -390,9 +390,10 @@ namespace TotemPins
         {
             if (_configFileChanged)
             {
-                _configFileChanged = false;
+                // A change within a second of the last reload stays flagged until the second is up.
                 if (Time.realtimeSinceStartup - _lastReloadTime > 1f)
                 {
+                    _configFileChanged = false;
                     _lastReloadTime = Time.realtimeSinceStartup;
                     try { Config.Reload(); } catch (Exception e) { Log.LogWarning("Could not reload config: " + e.Message); }
                 }

@@ -108,6 +108,12 @@ namespace TotemPins.Tests
             RealFrames(world, 5000, () => sent != null);
             Assert.Equal(UnlockedIconName, sent[P(300, -100)]);
             Assert.False(TravelTotemsPlugin.GetShowMapPins());
+
+            // A second save within the second after that reload is applied once the second is up.
+            sent = null;
+            File.WriteAllText(path, File.ReadAllText(path).Replace("PinStyle = Unlocked", "PinStyle = Discoverable"));
+            RealFrames(world, 5000, () => sent != null);
+            Assert.Equal(DiscoverableIconName, sent?[P(300, -100)]);
         }
 
         [Fact]
