@@ -100,7 +100,6 @@ namespace TotemPins.Tests
             Frames(world);
             Dictionary<Vector3, string> sent = null;
             ZRoutedRpc.instance.Register<Dictionary<Vector3, string>>("LocationIcons", (_, icons) => sent = icons);
-            RealFrames(world, 1200, () => false);   // past the plugin's one reload a second
 
             string path = Fixture.Plugin.Config.ConfigFilePath;
             File.WriteAllText(path, File.ReadAllText(path)
