@@ -238,9 +238,9 @@ namespace TotemPins
             }
 
             // --- Map icons and client pin styling (all versions) ---
-            var mapTypeName = AccessTools.TypeByName("Minimap");
-            var mapStart = AccessTools.Method(mapTypeName, "Start");
-            var mapUpdate = AccessTools.Method(mapTypeName, "UpdateLocationPins");
+            var mapType = AccessTools.TypeByName("Minimap");
+            var mapStart = AccessTools.Method(mapType, "Start");
+            var mapUpdate = AccessTools.Method(mapType, "UpdateLocationPins");
             if (mapStart != null)
             {
                 harmony.Patch(mapStart, postfix: Hm(nameof(RegisterIconsPatch)));
