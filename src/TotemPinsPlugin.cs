@@ -79,7 +79,7 @@ namespace TotemPins
         private static PropertyInfo _pRefName;
 
         // Map icon list (version-independent: name + sprite).
-        private static object _lastList;
+        private static object _lastLocations;   // location list whose icon flags were last set
         private static object _registeredList;
         private static object _discoverableSprite;
         private static object _unlockedSprite;
@@ -517,7 +517,7 @@ namespace TotemPins
         {
             if (settingsChanged)
             {
-                _lastList = null;
+                _lastLocations = null;
             }
             if (!Enabled.Value)
             {
@@ -798,11 +798,11 @@ namespace TotemPins
                 {
                     return;
                 }
-                if (object.ReferenceEquals(locations, _lastList) && locations.Count == _lastLocationCount)
+                if (object.ReferenceEquals(locations, _lastLocations) && locations.Count == _lastLocationCount)
                 {
                     return;
                 }
-                _lastList = locations;
+                _lastLocations = locations;
                 _lastLocationCount = locations.Count;
 
                 string prefix = LocationPrefix.Value;
