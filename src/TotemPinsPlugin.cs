@@ -453,8 +453,7 @@ namespace TotemPins
         private static void Register(object rpc, string name, string handler)
         {
             var action = Delegate.CreateDelegate(
-                typeof(Action<,>).MakeGenericType(typeof(long), typeof(string)),
-                AccessTools.Method(typeof(TotemPinsPlugin), handler));
+                typeof(Action<long, string>), AccessTools.Method(typeof(TotemPinsPlugin), handler));
             _mRegister.Invoke(rpc, new object[] { name, action });
         }
 
@@ -943,7 +942,7 @@ namespace TotemPins
                 }
                 if (LogIconNames.Value)
                 {
-                    Log.LogInfo("Map location icons: " + string.Join(", ", new List<string>(names).ToArray()));
+                    Log.LogInfo("Map location icons: " + string.Join(", ", names));
                 }
 
                 // Travel Totems' TotemMapSprite (unlocked) / TotemDiscoverableMapSprite (locked) may not
